@@ -112,7 +112,7 @@ namespace HoppySaver
             float d = (u - (float)Math.Floor(u)) * len[n];
             int i = Array.BinarySearch(len, d);
             if (i < 0) i = ~i - 1;
-            i = Math.Max(0, Math.Min(i, n - 1));
+            i = Math.Min(i, n - 1);   // d can round up to the whole length
             int j = (i + 1) % n;
             float f = (d - len[i]) / (len[i + 1] - len[i]);
             float x = xy[2 * i] + (xy[2 * j] - xy[2 * i]) * f;
