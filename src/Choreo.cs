@@ -56,7 +56,7 @@ namespace HoppySaver
         // a strong knock then two lighter ones, every two seconds
         public static float Beat(float t)
         {
-            float to = Mod(t, 2f);
+            float to = Mod(t, BAR);
             return Env(to) + 0.55f * Env(to - 0.5f) + 0.35f * Env(to - 1f);
         }
 
