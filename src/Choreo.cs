@@ -298,7 +298,7 @@ namespace HoppySaver
         // how far the quilt has swooped up (0..1) at scene time lt
         public float SwoopAmount(float lt)
         {
-            float t = Mod(lt, 19f);
+            float t = Mod(lt, CYC);
             if (t < 2.5f) return 0;
             if (t < 5.5f) return Smooth((t - 2.5f) / 3f);
             if (t < 13.5f) return 1;
