@@ -326,17 +326,17 @@ namespace HoppySaver
                 float dg = p.Len / dgR;
                 float edge;
                 int bd = EggCell(p, 0.95f, out edge);
-                bool bunny = bd > 0;
+                bool inEgg = bd > 0;
                 float rim = Beat(t - p.Len * 0.6f);
                 float phn = (p.X + asp) / (2 * asp);
                 float wv = (float)Math.Sin(phn * 6 - t * 1.2 + p.Y * 1.7);
                 float wvD = (float)Math.Cos(phn * 6 - t * 1.2 + p.Y * 1.7);
-                float tw = bunny ? 0f : (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 2.0 + Hash(idx, 12) * 40), 6);
+                float tw = inEgg ? 0f : (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 2.0 + Hash(idx, 12) * 40), 6);
                 Pose wall = new Pose();
-                wall.P = p + new V3(0, 0.02f * wv, (bunny ? 0.12f : 0) + 0.09f * wv + 0.05f * rim);
+                wall.P = p + new V3(0, 0.02f * wv, (inEgg ? 0.12f : 0) + 0.09f * wv + 0.05f * rim);
                 wall.R = Q.Axis(new V3(0, 1, 0), -0.30f * wvD) * Q.Axis(new V3(1, 0, 0), 0.1f * (float)Math.Sin(t * 0.5 + idx));
-                wall.S = (0.105f / dens) * (bunny ? (1.06f + 0.08f * rim) : (0.92f + 0.12f * tw));
-                wall.Glow = bunny ? (0.45f + 0.50f * rim) : (0.15f + 0.9f * tw);
+                wall.S = (0.105f / dens) * (inEgg ? (1.06f + 0.08f * rim) : (0.92f + 0.12f * tw));
+                wall.Glow = inEgg ? (0.45f + 0.50f * rim) : (0.15f + 0.9f * tw);
                 wall.A = 0;
                 // tint band by cell: 1 egg body, 2 zigzag band, 3 outside, 4 dot rows
                 int k = bd == 1 ? 1 : (bd == 2 ? 2 : (bd == 0 ? 3 : 4));
