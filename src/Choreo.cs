@@ -138,7 +138,7 @@ namespace HoppySaver
                     float y = y0 + 0.06f * (float)Math.Sin(xf * 2.1 + l * 1.3 + t * 0.12)
                                  + 0.03f * (float)Math.Sin(xf * 4.3 - l);
                     float slope = 0.06f * 2.1f * (float)Math.Cos(xf * 2.1 + l * 1.3 + t * 0.12);
-                    float ph = Mod(t / 1.0f + Hash(idx, 4), 1f);
+                    float ph = Mod(t + Hash(idx, 4), 1f);
                     float s2 = (float)Math.Sin(Math.PI * ph);
                     s2 *= s2;
                     if (Kind[idx] == 9) s2 = 0.5f + 0.5f * (float)Math.Sin(t * 1.3 + idx); // a hug sways slowly instead
