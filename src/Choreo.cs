@@ -325,8 +325,8 @@ namespace HoppySaver
                 V3 p = new V3((i - (nx - 1) * 0.5f) * ls, (j - (ny - 1) * 0.5f) * ls, 0);
                 float dg = p.Len / dgR;
                 float edge;
-                int bd = EggCell(p, 0.95f, out edge);
-                bool inEgg = bd > 0;
+                int cell = EggCell(p, 0.95f, out edge);
+                bool inEgg = cell > 0;
                 float rim = Beat(t - p.Len * 0.6f);
                 float phn = (p.X + asp) / (2 * asp);
                 float wv = (float)Math.Sin(phn * 6 - t * 1.2 + p.Y * 1.7);
@@ -339,7 +339,7 @@ namespace HoppySaver
                 wall.Glow = inEgg ? (0.45f + 0.50f * rim) : (0.15f + 0.9f * tw);
                 wall.A = 0;
                 // tint band by cell: 1 egg body, 2 zigzag band, 3 outside, 4 dot rows
-                int k = bd == 1 ? 1 : (bd == 2 ? 2 : (bd == 0 ? 3 : 4));
+                int k = cell == 1 ? 1 : (cell == 2 ? 2 : (cell == 0 ? 3 : 4));
                 wall.Tint = 2 * k + 0.85f;
                 // flight: three strands along the loop
                 int band = idx % 3;
