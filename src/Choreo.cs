@@ -146,8 +146,8 @@ namespace HoppySaver
                     float pr = Beat(t - (p - cam).Len * 0.5f);       // ripple through the chain
                     p = p + new V3(0, 0, 0.12f * pr - 0.04f + 0.04f * (float)Math.Sin(t * 0.4 + idx) + 0.04f * s2);
                     // lie flat, banked on the ribbon slope
-                    Q rollband = Q.Axis(new V3(0, 0, 1), 0.5f * (float)Math.Atan(slope) - 0.10f * dir * (float)(Math.Cos(Math.PI * ph)) * (Kind[idx] == 9 ? 0 : 1));
-                    Q q = rollband * Q.Axis(new V3(0, 1, 0), dir * 0.3f + 0.15f * (float)Math.Sin(t * 0.3 + idx * 0.7))
+                    Q bank = Q.Axis(new V3(0, 0, 1), 0.5f * (float)Math.Atan(slope) - 0.10f * dir * (float)(Math.Cos(Math.PI * ph)) * (Kind[idx] == 9 ? 0 : 1));
+                    Q q = bank * Q.Axis(new V3(0, 1, 0), dir * 0.3f + 0.15f * (float)Math.Sin(t * 0.3 + idx * 0.7))
                                * Q.Axis(new V3(1, 0, 0), 0.10f * (float)Math.Cos(t * 0.37 + idx) - 0.10f * pr);
                     outp[idx].P = p;
                     outp[idx].R = q;
